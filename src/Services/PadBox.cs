@@ -6,7 +6,7 @@ namespace ZeroGravityExtraction.Services;
 
 internal static class PadBox
 {
-    private const string Tag = "Calsatro.ZeroGravityExtraction";
+    internal const string Tag = "Calsatro.ZeroGravityExtraction";
     private static readonly Vector3 Scale = new(1f, 1f, AnchorSettings.Size);
     private static readonly Vector3 Spot = new(AnchorSettings.GrabOffset.x, 0.8f, -1.35f);
     private static readonly Vector3 BodyOffset = new(0f, 0f, 0.4f);
