@@ -547,13 +547,14 @@ public static class Engine
 {
     internal static readonly List<GameObject> objects = new();
     private static readonly List<Object> Doomed = new();
+    private static long _frames;
     private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
 
     // One frame: Start, FixedUpdate and body motion, Update, coroutines, LateUpdate, then destroys.
     public static void Step()
     {
         Time.deltaTime = Time.fixedDeltaTime;
-        Time.time += Time.deltaTime;
+        Time.time = (float)(++_frames * (double)Time.fixedDeltaTime);
         foreach (var b in Behaviours().Where(b => !b.started))
         {
             b.started = true;
@@ -563,7 +564,7 @@ public static class Engine
         Physics.Simulate(Time.fixedDeltaTime);
         foreach (var b in Behaviours()) Call(b, "Update");
         foreach (var b in Behaviours())
-            foreach (var (routine, resume) in b.routines.ToList().Where(r => r.resume <= Time.time))
+            foreach (var (routine, resume) in b.routines.ToList().Where(r => r.resume <= Time.time + 1e-4f))
             {
                 b.routines.Remove((routine, resume));
                 Resume(b, routine);
@@ -574,8 +575,7 @@ public static class Engine
 
     public static void Run(float seconds)
     {
-        var end = Time.time + seconds - 0.001f;
-        while (Time.time < end) Step();
+        for (var i = (int)MathF.Round(seconds / Time.fixedDeltaTime); i > 0; i--) Step();
     }
 
     // A level change destroys every object but the persistent ones.

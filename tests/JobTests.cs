@@ -168,6 +168,7 @@ public class JobTests
     {
         var level = Level(players: 2);
         Assert.True(PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("zge_host"));
+        Assert.All(All<CosmeticWorldObject>(), box => Assert.Equal(new Vector3(1f, 1f, 0.15f), box.transform.localScale));
         level.Press(0);
         Engine.Run(0.5f);
         var ids = new[] { level.player.photonView, level.enemy.GetComponentInParent<EnemyParent>().photonView,
