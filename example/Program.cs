@@ -28,7 +28,7 @@ for (var i = 0; i < verbs.Count; i++)
 {
     var verb = verbs[i];
     var arg = verb == "status" || i + 1 == verbs.Count ? "" : verbs[++i];
-    Console.WriteLine($"> {verb} {arg}");
+    Console.WriteLine($"> {verb} {arg}".TrimEnd());
     switch (verb)
     {
         case "status": level.Status(); break;

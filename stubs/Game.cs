@@ -253,14 +253,12 @@ public class SemiAffect : MonoBehaviour
     public float timer, timerTotal;
     public Vector3 direction, positionOfOriginalAreaOfEffect;
     public PhysGrabObject physGrabObject;
-    public PlayerAvatar playerAvatar;
     private Transform _target;
 
     public void SetupSingleplayer(Transform target, PhysGrabObject body, float time, PlayerAvatar player)
     {
         _target = target;
         physGrabObject = body;
-        playerAvatar = player;
         timer = timerTotal = time;
     }
 

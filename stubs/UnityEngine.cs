@@ -97,8 +97,6 @@ public struct Bounds
 
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
 
-    public Vector3 size => extents * 2f;
-    public Vector3 min => center - extents;
     public Vector3 max => center + extents;
 }
 
@@ -196,7 +194,6 @@ public sealed class GameObject : Object
     internal static GameObject Prefab(string name) => new(name, true);
 
     public Transform transform { get; }
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool activeSelf => _active;
@@ -261,7 +258,6 @@ public class Component : Object
 {
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
-    public string tag => gameObject.tag;
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
