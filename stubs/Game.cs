@@ -331,8 +331,7 @@ public class SampleLevel
     // The player grabs the button box nearest to the pad.
     public void Press(int pad)
     {
-        var box = Object.FindObjectsOfType<CosmeticWorldObject>()
-            .OrderBy(b => Vector3.Distance(b.transform.position, pads[pad].transform.position)).FirstOrDefault();
+        var box = NearestBox(pad);
         if (box != null) box.physGrabObject.GrabStarted(player);
         else Console.WriteLine("[Game] no box to grab");
     }
@@ -340,11 +339,13 @@ public class SampleLevel
     // The dead player's head drops from a metre above the button box nearest to the pad.
     public void DropHead(int pad)
     {
-        var box = Object.FindObjectsOfType<CosmeticWorldObject>()
-            .OrderBy(b => Vector3.Distance(b.transform.position, pads[pad].transform.position)).FirstOrDefault();
+        var box = NearestBox(pad);
         head.rb.position = (box != null ? box.transform.position : pads[pad].transform.position) + Vector3.up;
         head.rb.linearVelocity = Vector3.zero;
     }
+
+    private CosmeticWorldObject NearestBox(int pad) => Object.FindObjectsOfType<CosmeticWorldObject>()
+        .OrderBy(b => Vector3.Distance(b.transform.position, pads[pad].transform.position)).FirstOrDefault();
 
     // The drone is switched on beside the spot over the pad's platform where an anchor sits.
     public void SwitchOnDrone(int pad)
