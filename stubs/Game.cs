@@ -81,7 +81,7 @@ public class PrefabRef
     public string ResourcePath;
     public Object Bundle;
 
-    public GameObject Prefab => Resources.Load<GameObject>(ResourcePath);
+    public GameObject Prefab => Resources.Load<GameObject>(ResourcePath) ?? PhotonNetwork.PrefabPool.GetValueOrDefault(ResourcePath);
     public bool IsValid() => !string.IsNullOrEmpty(ResourcePath);
 }
 

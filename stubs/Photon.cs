@@ -94,11 +94,14 @@ namespace Photon.Pun
         public static Room CurrentRoom { get; set; }
         public static bool IsMasterClient { get; set; } = true;
 
+        // Prefabs that mods register by name beside Resources; Instantiate looks here first.
+        public static readonly Dictionary<string, GameObject> PrefabPool = new();
+
         public static int AllocateViewID() => ++_lastViewId;
 
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
-            var prefab = Resources.Load<GameObject>(prefabName);
+            var prefab = PrefabPool.GetValueOrDefault(prefabName) ?? Resources.Load<GameObject>(prefabName);
             if (prefab == null) return null;
             var go = Object.Instantiate(prefab, position, rotation);
             foreach (var view in go.GetComponentsInChildren<PhotonView>(true))

@@ -3,6 +3,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 using ZeroGravityExtraction.Configuration;
@@ -113,7 +114,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void EffectResolveGivesUpAfterFiveMisses()
+    public void EffectResolveGivesUpAfterFiveMissesAndFallsBackToAPooledOrb()
     {
         Level();
         Object.Destroy(ZeroGravityPadService.Instance);
@@ -129,7 +130,24 @@ public class RuleTests
         Engine.Run(1f);
         Assert.Empty(All<SemiAffect>());
         Object.Destroy(ZeroGravityPadService.Instance);
+
+        // An orb that only a mod's prefab pool holds is adopted, and the host's floats ride it.
+        const string orbPath = "Prefabs/Zero Gravity Orb";
+        PhotonNetwork.CurrentRoom = new Room { PlayerCount = 2 };
+        Engine.LoadLevel();
+        level = SampleLevel.Build();
+        var orb = Resources.Load<GameObject>(orbPath);
+        PhotonNetwork.PrefabPool[orbPath] = orb;
+        Resources.Register(orbPath, null);
+        Engine.Run(1f);
+        level.Press(0);
+        Engine.Run(1f);
+        PhotonNetwork.PrefabPool.Clear();
+        Resources.Register(orbPath, orb);
+        Object.Destroy(ZeroGravityPadService.Instance);
         Engine.Step();
+        Assert.Contains("(registered by another mod, no vanilla staff found;", Log);
+        Assert.NotEmpty(Pulses());
     }
 
     [Fact]

@@ -919,8 +919,8 @@ public class ZeroGravityPadService : MonoBehaviour
 
     /// <summary>
     /// Returns false without counting an attempt until item data exists. The first staff entry
-    /// whose orb resource path loads is adopted; otherwise the first entry whose path loads as a
-    /// GameObject is used. After 5 counted misses it gives up for good.
+    /// whose orb resource path loads is adopted; otherwise the first entry whose orb prefab loads
+    /// from elsewhere is used. After 5 counted misses it gives up for good.
     /// </summary>
     private bool TryResolveEffect()
     {
@@ -955,8 +955,9 @@ public class ZeroGravityPadService : MonoBehaviour
                 Adopt(entry, affect, orbPath, skipped, "vanilla");
                 return true;
             }
-            // The first entry whose path loads as a GameObject is kept as the fallback.
-            if (registered == null && Resources.Load<GameObject>(orbPath) != null)
+            // The first entry whose orb loads from elsewhere (e.g. a mod's prefab pool) is kept as
+            // the fallback.
+            if (registered == null && orb != null)
             {
                 registered = entry;
                 registeredAffect = affect;
