@@ -955,9 +955,9 @@ public class ZeroGravityPadService : MonoBehaviour
                 Adopt(entry, affect, orbPath, skipped, "vanilla");
                 return true;
             }
-            // The first entry whose orb loads from elsewhere (e.g. a mod's prefab pool) is kept as
-            // the fallback.
-            if (registered == null && orb != null)
+            // Its orb loaded from elsewhere (e.g. a mod's prefab pool): the first such entry is kept
+            // as the fallback.
+            if (registered == null)
             {
                 registered = entry;
                 registeredAffect = affect;
