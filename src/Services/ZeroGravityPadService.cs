@@ -447,7 +447,7 @@ public class ZeroGravityPadService : MonoBehaviour
     private void EnsureAnchors()
     {
         bool masterClient = SemiFunc.IsMasterClientOrSingleplayer();
-        bool vanillaPlus = !PluginConfig.VanillaPlus.Value;
+        bool buttonMode = !PluginConfig.VanillaPlus.Value;
         _anchorsWanted.Clear();
         foreach (var pointObject in RoundDirector.instance.extractionPointList)
         {
@@ -456,14 +456,14 @@ public class ZeroGravityPadService : MonoBehaviour
             int key = point.GetInstanceID();
             // The master client places anchors in both modes. A client places them only in drone
             // mode, since in button mode the condition fails for clients.
-            if (masterClient || !vanillaPlus)
+            if (masterClient || !buttonMode)
             {
                 _anchorsWanted.Add(key);
                 EnsureAnchor(point);
             }
             // Boxes exist only in button mode on the master client, and not after anchor creation
             // has failed. In every other master-client case, any existing box is removed.
-            if (masterClient && vanillaPlus && !_anchorsFailed)
+            if (masterClient && buttonMode && !_anchorsFailed)
                 EnsureBox(point, key);
             else if (masterClient)
                 DropBox(key);
@@ -573,13 +573,13 @@ public class ZeroGravityPadService : MonoBehaviour
     {
         if (_anchorsFailed) return;
         int key = point.GetInstanceID();
-        bool vanillaPlus = !PluginConfig.VanillaPlus.Value;
+        bool buttonMode = !PluginConfig.VanillaPlus.Value;
         // An existing anchor built for the other mode is destroyed and rebuilt, so switching the
         // config takes effect on the next tick.
         if (_anchors.TryGetValue(key, out var existing) && existing != null)
         {
             var anchor = existing.GetComponent<PadAnchor>();
-            if (anchor != null && anchor.ButtonMode == vanillaPlus) return;
+            if (anchor != null && anchor.ButtonMode == buttonMode) return;
             Destroy(existing);
             _anchors.Remove(key);
         }
@@ -597,7 +597,7 @@ public class ZeroGravityPadService : MonoBehaviour
             go.transform.localPosition = AnchorSettings.GrabOffset;
             go.transform.localRotation = Quaternion.identity;
             go.GetComponent<Renderer>().enabled = false;
-            if (vanillaPlus)
+            if (buttonMode)
             {
                 // Button mode: no collider and no grab body.
                 UnityEngine.Object.Destroy(go.GetComponent<Collider>());
@@ -612,11 +612,11 @@ public class ZeroGravityPadService : MonoBehaviour
                 go.AddComponent<PhysGrabObjectCollider>();
             }
             var padAnchor = go.AddComponent<PadAnchor>();
-            padAnchor.ButtonMode = vanillaPlus;
+            padAnchor.ButtonMode = buttonMode;
             padAnchor.Point = point;
             go.AddComponent<AnchorLock>();
             _anchors[key] = go;
-            ZeroGravityExtraction.LogVerbose($"Anchor placed on pad {key} ({(vanillaPlus ? "button" : "drone")}).");
+            ZeroGravityExtraction.LogVerbose($"Anchor placed on pad {key} ({(buttonMode ? "button" : "drone")}).");
         }
         catch (Exception ex)
         {
