@@ -249,12 +249,11 @@ public class ZeroGravityPadService : MonoBehaviour
     // fallback; fallback when no collider qualifies.
     private static float TopOf(Collider[] colliders, float fallback)
     {
-        const float maxReach = MaxTopReach;
         var top = float.NegativeInfinity;
         foreach (var collider in colliders)
             if (collider != null && collider.enabled && !collider.isTrigger)
                 top = Mathf.Max(top, collider.bounds.max.y);
-        return float.IsNegativeInfinity(top) ? fallback : Mathf.Min(top, fallback + maxReach);
+        return float.IsNegativeInfinity(top) ? fallback : Mathf.Min(top, fallback + MaxTopReach);
     }
 
     /// <summary>
