@@ -71,8 +71,8 @@ public class PadAnchor : MonoBehaviour
     private bool SomethingPoking()
     {
         var radius = AnchorSettings.Size;
-        var top = transform.position + Vector3.up * 1.5f;
-        var bottom = transform.position - Vector3.up * 1.5f;
+        var top = transform.position + Vector3.up * (AnchorSettings.PokeHeight * 0.5f);
+        var bottom = transform.position - Vector3.up * (AnchorSettings.PokeHeight * 0.5f);
 
         var count = Physics.OverlapCapsuleNonAlloc(
             top, 

@@ -631,10 +631,9 @@ public class ZeroGravityPadService : MonoBehaviour
         // The sweep is a box 5 wide, 26 tall and 5 deep, centred 13 above the platform under the
         // anchor's x/z offset and turned with the platform. It includes triggers.
         var platform = point.platform != null ? point.platform : point.transform;
-        const float height = 26f;
-        var half = new Vector3(2.5f, height * 0.5f, 2.5f);
+        var half = new Vector3(AnchorSettings.ZoneRadius, AnchorSettings.ZoneHeight * 0.5f, AnchorSettings.ZoneRadius);
         var center = platform.TransformPoint(new Vector3(
-            AnchorSettings.GrabOffset.x, 0f, AnchorSettings.GrabOffset.z)) + platform.up * (height * 0.5f);
+            AnchorSettings.GrabOffset.x, 0f, AnchorSettings.GrabOffset.z)) + platform.up * (AnchorSettings.ZoneHeight * 0.5f);
 
         // Set before the sweep, so every target registered by this pad gets this room's ceiling.
         _scanCeiling = RoomTop(point);
@@ -653,8 +652,8 @@ public class ZeroGravityPadService : MonoBehaviour
         foreach (var col in point.roomVolume.GetComponentsInChildren<Collider>())
         {
             var bounds = col.bounds;
-            var center = bounds.center + Vector3.up * 10f;
-            var half = bounds.extents + Vector3.up * 10f;
+            var center = bounds.center + Vector3.up * (AnchorSettings.Headroom * 0.5f);
+            var half = bounds.extents + Vector3.up * (AnchorSettings.Headroom * 0.5f);
             foreach (var hit in Physics.OverlapBox(center, half, Quaternion.identity, Physics.AllLayers,
                          QueryTriggerInteraction.Collide))
                 Consider(hit);
