@@ -725,7 +725,7 @@ public class ZeroGravityPadService : MonoBehaviour
         // config says.
         if (physObject != null && physObject.TryGetComponent<CosmeticWorldObject>(out var cosmetic)
             && !RoundDirector.instance.cosmeticWorldObjects.Contains(cosmetic))
-            return; // cosmetic not registered with the round
+            return;
 
         if (physObject != null && PhysObjectAllowed(physObject))
             Register(physObject.GetInstanceID(), ViewIdOf(physObject.photonView), physObject.transform.position,
@@ -777,7 +777,6 @@ public class ZeroGravityPadService : MonoBehaviour
     // Multiplayer: float the targets through a networked staff orb.
     private void NetworkPulse()
     {
-        // A change in player count forces a full pulse.
         int players = PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.PlayerCount : 0;
         // A player count change makes the next send a full pulse.
         if (players != _playerCount)
@@ -883,7 +882,6 @@ public class ZeroGravityPadService : MonoBehaviour
         // The affect is bound to the target's own physics body for AffectTime seconds.
         affect.SetupSingleplayer(target.PhysObject.transform, target.PhysObject, AffectTime, target.Player);
 
-        // Particle systems take no action when they stop.
         foreach (var particles in affect.GetComponentsInChildren<ParticleSystem>(true))
         {
             var main = particles.main;
