@@ -10,8 +10,8 @@ using static ZeroGravityExtraction.Tests.Host;
 
 namespace ZeroGravityExtraction.Tests;
 
-// One test for each job, through the plugin as the host loads it.
-public class JobTests
+// One test for each feature, through the plugin as the host loads it.
+public class FeatureTests
 {
     [Fact]
     public void LoadWritesDefaultsReadsEditsBackAndFiltersTheLog()

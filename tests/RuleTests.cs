@@ -12,7 +12,7 @@ using static ZeroGravityExtraction.Tests.Host;
 
 namespace ZeroGravityExtraction.Tests;
 
-// The rules that the jobs rest on.
+// The rules that the features rest on.
 public class RuleTests
 {
     [Theory]
